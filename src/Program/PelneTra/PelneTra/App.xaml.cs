@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using System.Windows;
+using ReflectionStudio.Core;
+using ReflectionStudio.Core.Events;
+
+namespace PelneTra
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+        private void TraceConfiguration()
+        {
+            try
+            {
+                string log4netLog = System.IO.Path.Combine(ReflectionStudio.Core.PathHelper.ApplicationPath, "PelneTra.exe.log");
+
+                if (File.Exists(log4netLog)) File.Delete(log4netLog);
+            }
+            catch (Exception ex)
+            {
+                Tracer.Error(ex.StackTrace, ex);
+            }
+
+        }
+    }
+}
