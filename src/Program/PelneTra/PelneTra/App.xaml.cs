@@ -4,6 +4,8 @@ using System.Windows;
 using ReflectionStudio.Core;
 using ReflectionStudio.Core.Events;
 
+[assembly: log4net.Config.XmlConfigurator()]
+
 namespace PelneTra
 {
     /// <summary>
@@ -11,6 +13,11 @@ namespace PelneTra
     /// </summary>
     public partial class App : Application
     {
+        public App()
+        {
+            TraceConfiguration();
+        }
+
         private void TraceConfiguration()
         {
             try
