@@ -15,7 +15,15 @@ public class AgentTests
         Assert.Equal("AGENTID2", second.Tables[0].Rows[0]["AGENTID"]);
 
         service.RequestAgentStart(new Dictionary<string, object> { { "QAGENT", "AGENTID1" } });
-        DataSet released = service.GetDataSetByQuery(new Dictionary<string, object> { { "AGENTID", "AGENTID1" } });
-        Assert.Empty(released.Tables);
+        Assert.Empty(service.GetDataSetByQuery(SelectOne("AGENTID1")).Tables);
+        Assert.Single(service.GetDataSetByQuery(SelectOne("AGENTID2")).Tables);
+    }
+
+    static Dictionary<string, object> SelectOne(string agent)
+    {
+        return new Dictionary<string, object>
+        {
+            { "AGENTID", agent }, { "ConnectionString", OracleTests.ConnectionString }, { "CommandText", "SELECT 1" }
+        };
     }
 }

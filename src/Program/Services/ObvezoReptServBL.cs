@@ -143,6 +143,7 @@ public class Agent
 
       catCMD = new OracleCommand();
         catCMD.CommandType = CommandType.Text;
+        myDa = null;
 
         foreach (KeyValuePair<string, object> item in dicSrcParamater)
         {
