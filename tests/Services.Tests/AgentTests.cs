@@ -23,7 +23,7 @@ public class AgentTests
     {
         return new Dictionary<string, object>
         {
-            { "AGENTID", agent }, { "ConnectionString", OracleTests.ConnectionString }, { "CommandText", "SELECT 1" }
+            { "AGENTID", agent }, { "ConnectionString", QueryTests.ConnectionString }, { "CommandText", "SELECT 1" }
         };
     }
 }

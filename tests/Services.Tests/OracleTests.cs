@@ -1,39 +1,13 @@
-using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using Xunit;
 
 // Oracle queries go through the stubs/OracleClient stand-in to the PostgreSQL server that .ci/run starts.
-public class OracleTests
+public class OracleTests : QueryTests
 {
-    public const string ConnectionString = "Host=localhost;Username=postgres;Password=postgres";
-
-    readonly ObvezoReptServBL service = new ObvezoReptServBL();
-    readonly string agent;
-
     public OracleTests()
     {
-        agent = (string)service.RequestAgentStart(new Dictionary<string, object>()).Tables[0].Rows[0]["AGENTID"];
         Query(ConnectionString, "DROP TABLE IF EXISTS oracle_fruit; CREATE TABLE oracle_fruit (name text, colour text);"
             + " INSERT INTO oracle_fruit VALUES ('apple', 'red'), ('cherry', 'red'), ('banana', 'yellow')");
-    }
-
-    DataSet Query(string connectionString, string commandText, params string[] keysAndValues)
-    {
-        Dictionary<string, object> parameters = new Dictionary<string, object>();
-        parameters["AGENTID"] = agent;
-        parameters["ConnectionString"] = connectionString;
-        parameters["CommandText"] = commandText;
-        for (int i = 0; i < keysAndValues.Length; i += 2)
-        {
-            parameters[keysAndValues[i]] = keysAndValues[i + 1];
-        }
-        return service.GetDataSetByQuery(parameters);
-    }
-
-    static string[] Names(DataSet result)
-    {
-        return result.Tables[0].Rows.Cast<DataRow>().Select(row => (string)row["name"]).ToArray();
     }
 
     [Fact]

@@ -196,6 +196,7 @@ public class Agent
 
         sql = new SqlCommand();
         sql.CommandType = CommandType.Text;
+        mySqlDa = null;
 
         foreach (KeyValuePair<string, object> item in dicSrcParamater)
         {

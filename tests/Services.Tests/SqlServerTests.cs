@@ -1,0 +1,33 @@
+using Xunit;
+
+// SQL Server queries go through System.Data.SqlClient to the stubs/SqlServer stand-in that .ci/run starts.
+public class SqlServerTests : QueryTests
+{
+    const string SqlConnectionString = "Data Source=localhost,14330;User ID=sa;Password=stand-in";
+
+    public SqlServerTests()
+    {
+        Query(SqlConnectionString, "DROP TABLE IF EXISTS sql_fruit; CREATE TABLE sql_fruit (name text, colour text);"
+            + " INSERT INTO sql_fruit VALUES ('apple', 'red'), ('cherry', 'red'), ('banana', 'yellow')", "DBTYPE", "SQLSERVER");
+    }
+
+    [Fact]
+    public void TextQueriesOnOneAgentTakeEachCallsParameters()
+    {
+        const string byColour = "SELECT name FROM sql_fruit WHERE colour = @colour ORDER BY name";
+        Assert.Equal(new[] { "apple", "cherry" }, Names(Query(SqlConnectionString, byColour, "DBTYPE", "SQLSERVER", "@colour", "red")));
+        Assert.Equal(new[] { "banana" }, Names(Query(SqlConnectionString, byColour, "DBTYPE", "SQLSERVER", "@colour", "yellow")));
+    }
+
+    [Fact]
+    public void StoredProcedureIsCalledByName()
+    {
+        Query(SqlConnectionString, "CREATE OR REPLACE PROCEDURE sql_add_fruit(fruit text, hue text)"
+            + " LANGUAGE sql AS $$ INSERT INTO sql_fruit VALUES (fruit, hue) $$", "DBTYPE", "SQLSERVER");
+
+        Query(SqlConnectionString, "sql_add_fruit", "DBTYPE", "SQLSERVER", "CommandType", "StoredProcedure", "@fruit", "plum", "@hue", "purple");
+
+        Assert.Equal(new[] { "plum" }, Names(Query(SqlConnectionString, "SELECT name FROM sql_fruit WHERE colour = @colour",
+            "DBTYPE", "SQLSERVER", "CommandType", "Text", "@colour", "purple")));
+    }
+}
