@@ -3,7 +3,9 @@ using Xunit;
 // SQL Server queries go through System.Data.SqlClient to the stubs/SqlServer stand-in that .ci/run starts.
 public class SqlServerTests : QueryTests
 {
-    const string SqlConnectionString = "Data Source=localhost,14330;User ID=sa;Password=stand-in";
+    // Persist Security Info keeps the password in the open connection's ConnectionString, which the agent
+    // compares to reuse its connection (as it does with integrated security, where there is no password).
+    const string SqlConnectionString = "Data Source=localhost,14330;User ID=sa;Password=stand-in;Persist Security Info=True";
 
     public SqlServerTests()
     {
@@ -17,6 +19,14 @@ public class SqlServerTests : QueryTests
         const string byColour = "SELECT name FROM sql_fruit WHERE colour = @colour ORDER BY name";
         Assert.Equal(new[] { "apple", "cherry" }, Names(Query(SqlConnectionString, byColour, "DBTYPE", "SQLSERVER", "@colour", "red")));
         Assert.Equal(new[] { "banana" }, Names(Query(SqlConnectionString, byColour, "DBTYPE", "SQLSERVER", "@colour", "yellow")));
+    }
+
+    [Fact]
+    public void FailedQueryGivesAnEmptyDataSetAndTheAgentGoesOn()
+    {
+        Assert.Empty(Query(SqlConnectionString, "SELECT name FROM no_such_table", "DBTYPE", "SQLSERVER").Tables);
+        Assert.Equal(new[] { "banana" }, Names(Query(SqlConnectionString, "SELECT name FROM sql_fruit WHERE colour = @colour",
+            "DBTYPE", "SQLSERVER", "@colour", "yellow")));
     }
 
     [Fact]
