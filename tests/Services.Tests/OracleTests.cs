@@ -20,7 +20,7 @@ public class OracleTests : QueryTests
     }
 
     [Fact]
-    public void StoredProcedureRunsAndGivesAnEmptyDataSet()
+    public void StoredProcedureRunsAndGivesAnEmptyDataSetAndTheNextQueryIsText()
     {
         Query(ConnectionString, "CREATE OR REPLACE PROCEDURE oracle_add_fruit(fruit text, hue text)"
             + " LANGUAGE sql AS $$ INSERT INTO oracle_fruit VALUES (fruit, hue) $$");
@@ -29,6 +29,6 @@ public class OracleTests : QueryTests
 
         Assert.Empty(called.Tables);
         Assert.Equal(new[] { "plum" }, Names(Query(ConnectionString, "SELECT name FROM oracle_fruit WHERE colour = :colour",
-            "CommandType", "Text", "colour", "purple")));
+            "colour", "purple")));
     }
 }

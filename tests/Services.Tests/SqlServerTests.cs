@@ -30,7 +30,7 @@ public class SqlServerTests : QueryTests
     }
 
     [Fact]
-    public void StoredProcedureIsCalledByName()
+    public void StoredProcedureIsCalledByNameAndTheNextQueryIsText()
     {
         Query(SqlConnectionString, "CREATE OR REPLACE PROCEDURE sql_add_fruit(fruit text, hue text)"
             + " LANGUAGE sql AS $$ INSERT INTO sql_fruit VALUES (fruit, hue) $$", "DBTYPE", "SQLSERVER");
@@ -38,6 +38,6 @@ public class SqlServerTests : QueryTests
         Query(SqlConnectionString, "sql_add_fruit", "DBTYPE", "SQLSERVER", "CommandType", "StoredProcedure", "@fruit", "plum", "@hue", "purple");
 
         Assert.Equal(new[] { "plum" }, Names(Query(SqlConnectionString, "SELECT name FROM sql_fruit WHERE colour = @colour",
-            "DBTYPE", "SQLSERVER", "CommandType", "Text", "@colour", "purple")));
+            "DBTYPE", "SQLSERVER", "@colour", "purple")));
     }
 }

@@ -127,6 +127,7 @@ public class Agent
         
         if (catCMD != null)
         {
+            catCMD.CommandType = CommandType.Text;
             int Count = catCMD.Parameters.Count;
             for (int i = 0; i < Count; i++ )
                 catCMD.Parameters.RemoveAt(0);
@@ -180,6 +181,7 @@ public class Agent
 
         if (sql != null)
         {
+            sql.CommandType = CommandType.Text;
             int Count = sql.Parameters.Count;
             for (int i = 0; i < Count; i++)
                 sql.Parameters.RemoveAt(0);
