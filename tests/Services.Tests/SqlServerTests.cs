@@ -1,3 +1,4 @@
+using System.Data.SqlClient;
 using Xunit;
 
 // SQL Server queries go through System.Data.SqlClient to the stubs/SqlServer stand-in that .ci/run starts.
@@ -22,9 +23,9 @@ public class SqlServerTests : QueryTests
     }
 
     [Fact]
-    public void FailedQueryGivesAnEmptyDataSetAndTheAgentGoesOn()
+    public void FailedQueryReachesTheCallerAndTheAgentGoesOn()
     {
-        Assert.Empty(Query(SqlConnectionString, "SELECT name FROM no_such_table", "DBTYPE", "SQLSERVER").Tables);
+        Assert.Throws<SqlException>(() => Query(SqlConnectionString, "SELECT name FROM no_such_table", "DBTYPE", "SQLSERVER"));
         Assert.Equal(new[] { "banana" }, Names(Query(SqlConnectionString, "SELECT name FROM sql_fruit WHERE colour = @colour",
             "DBTYPE", "SQLSERVER", "@colour", "yellow")));
     }

@@ -57,6 +57,7 @@ public class ObvezoReptServBL : IObvezoReptServBL
         catch (Exception E)
         {
             Console.Write(E.StackTrace, E);
+            throw;
         }
         return dstResult;
     }
@@ -354,6 +355,7 @@ public class Agent
         catch (Exception ex)
         {
             Console.Write(ex.StackTrace, ex);
+            throw;
         }
         finally
         {
