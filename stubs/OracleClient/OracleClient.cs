@@ -27,6 +27,11 @@ namespace System.Data.OracleClient
         {
             Npgsql.Open();
         }
+
+        public void Close()
+        {
+            Npgsql.Close();
+        }
     }
 
     public class OracleCommand

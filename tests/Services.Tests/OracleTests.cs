@@ -14,9 +14,11 @@ public class OracleTests : QueryTests
     public void TextQueriesOnOneAgentTakeEachCallsParameters()
     {
         const string byColour = "SELECT name FROM oracle_fruit WHERE colour = :colour ORDER BY name";
-        Assert.Equal(new[] { "apple", "cherry" }, Names(Query(ConnectionString, byColour, "colour", "red")));
-        Assert.Equal(new[] { "banana" }, Names(Query(ConnectionString, byColour, "colour", "yellow")));
+        const string onePooledConnection = ConnectionString + ";Maximum Pool Size=1;Timeout=3";
+        Assert.Equal(new[] { "apple", "cherry" }, Names(Query(onePooledConnection, byColour, "colour", "red")));
+        Assert.Equal(new[] { "banana" }, Names(Query(onePooledConnection, byColour, "colour", "yellow")));
         Assert.Equal(new[] { "apple", "cherry" }, Names(Query(ConnectionString + ";Application Name=other", byColour, "colour", "red")));
+        Assert.Equal(new[] { "banana" }, Names(Query(onePooledConnection, byColour, "colour", "yellow")));
     }
 
     [Fact]

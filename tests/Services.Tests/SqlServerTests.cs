@@ -20,6 +20,11 @@ public class SqlServerTests : QueryTests
         const string byColour = "SELECT name FROM sql_fruit WHERE colour = @colour ORDER BY name";
         Assert.Equal(new[] { "apple", "cherry" }, Names(Query(SqlConnectionString, byColour, "DBTYPE", "SQLSERVER", "@colour", "red")));
         Assert.Equal(new[] { "banana" }, Names(Query(SqlConnectionString, byColour, "DBTYPE", "SQLSERVER", "@colour", "yellow")));
+
+        // Without Persist Security Info the open connection hides its password, so each call connects anew.
+        const string onePooledConnection = "Data Source=localhost,14330;User ID=sa;Password=stand-in;Max Pool Size=1;Connect Timeout=3";
+        Assert.Equal(new[] { "apple", "cherry" }, Names(Query(onePooledConnection, byColour, "DBTYPE", "SQLSERVER", "@colour", "red")));
+        Assert.Equal(new[] { "banana" }, Names(Query(onePooledConnection, byColour, "DBTYPE", "SQLSERVER", "@colour", "yellow")));
     }
 
     [Fact]

@@ -141,6 +141,7 @@ public class Agent
                 }
                 return;
             }
+            catCMD.Connection.Close();
         }
 
       catCMD = new OracleCommand();
@@ -195,6 +196,7 @@ public class Agent
                 }
                 return;
             }
+            sql.Connection.Close();
         }
 
         sql = new SqlCommand();
