@@ -67,15 +67,15 @@ public class ObvezoReptServBL : IObvezoReptServBL
     {
         DataSet dstResult = new DataSet();
         Agent cTmp = null;
-        string QAgenrId = "";
+        string QAgentId = "";
         try
         {
 
             if (dicSrcParamater.ContainsKey("QAGENT"))
             {
-                QAgenrId = (string)dicSrcParamater["QAGENT"];
-                AgentList[QAgenrId] = null;
-                AgentList.Remove(QAgenrId);
+                QAgentId = (string)dicSrcParamater["QAGENT"];
+                AgentList[QAgentId] = null;
+                AgentList.Remove(QAgentId);
                 return dstResult;
 
             }
@@ -282,10 +282,10 @@ public class Agent
                                     break;
                                default:
                                     {
-                                        OracleParameter Targetsql = new OracleParameter();
-                                        Targetsql.ParameterName = item.Key;
-                                        Targetsql.Value = (string)item.Value;
-                                        catCMD.Parameters.Add(Targetsql);
+                                        OracleParameter parameter = new OracleParameter();
+                                        parameter.ParameterName = item.Key;
+                                        parameter.Value = (string)item.Value;
+                                        catCMD.Parameters.Add(parameter);
                                     }
                                     break;
                             }
@@ -336,10 +336,10 @@ public class Agent
                                     break;
                                 default:
                                     {
-                                        SqlParameter Targetsql = new SqlParameter();
-                                        Targetsql.ParameterName = item.Key;
-                                        Targetsql.Value = (string)item.Value;
-                                        sql.Parameters.Add(Targetsql);
+                                        SqlParameter parameter = new SqlParameter();
+                                        parameter.ParameterName = item.Key;
+                                        parameter.Value = (string)item.Value;
+                                        sql.Parameters.Add(parameter);
                                     }
                                     break;
                             }
