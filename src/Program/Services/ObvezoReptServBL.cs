@@ -66,7 +66,6 @@ public class ObvezoReptServBL : IObvezoReptServBL
     public DataSet RequestAgentStart(Dictionary<string, object> dicSrcParamater)
     {
         DataSet dstResult = new DataSet();
-        Agent cTmp = null;
         string QAgentId = "";
         try
         {
@@ -81,9 +80,7 @@ public class ObvezoReptServBL : IObvezoReptServBL
             }
             agents++;
 
-            cTmp = new Agent(agents.ToString());
-
-            AgentList.Add("AGENTID" + agents, cTmp);
+            AgentList.Add("AGENTID" + agents, new Agent(agents.ToString()));
 
             DataTable tbtmp = tbAgent.Copy();
             DataRow dr = tbtmp.NewRow();
@@ -123,8 +120,7 @@ public class Agent
 
    public void SetUpOracle(Dictionary<string, object> dicSrcParamater)
    {     
-        string connectString = "";
-        connectString = (string)dicSrcParamater["ConnectionString"];
+        string connectString = (string)dicSrcParamater["ConnectionString"];
         
         if (catCMD != null)
         {
